@@ -142,9 +142,7 @@ namespace torneTec.SessionManager.RepairPlugins.Tests
 
         private static (int Code, string Output) Run(params string[] args)
         {
-            ProcessStartInfo start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
-            start.ArgumentList.Add(Exe);
-            args.ToList().ForEach(start.ArgumentList.Add);
+            ProcessStartInfo start = new ProcessStartInfo("mono", args.Prepend(Exe)) { RedirectStandardOutput = true };
             start.Environment["MONO_IOMAP"] = "all";
             using Process process = Process.Start(start)!;
             string output = process.StandardOutput.ReadToEnd();
@@ -165,8 +163,9 @@ namespace torneTec.SessionManager.RepairPlugins.Tests
         {
             string folder = Path.Combine(this.root, name, "InstallationSet", "SessionManagerPlugins");
             Directory.CreateDirectory(folder);
-            File.WriteAllBytes(Path.Combine(folder, "SessionManagerPlugin.dll"), content);
-            return Path.Combine(folder, "SessionManagerPlugin.dll");
+            string plugin = Path.Combine(folder, "SessionManagerPlugin.dll");
+            File.WriteAllBytes(plugin, content);
+            return plugin;
         }
 
         private void Sets(params (string Type, string Name)[] sets)
