@@ -45,8 +45,8 @@ namespace torneTec.SessionManager.RepairPlugins
         }
 
         /// <summary>
-        /// Built lazily on first use; CollectSolutionPaths may return null after a failure, and a
-        /// null here makes later Contains calls throw.
+        /// Built lazily on first use; CollectSolutionPaths returns an empty list after a failure,
+        /// so no plugin is modified.
         /// </summary>
         private static List<string> SolutionPaths
         {
@@ -259,7 +259,7 @@ namespace torneTec.SessionManager.RepairPlugins
 
         /// <summary>
         /// Reads installation roots from the XML file in common application data; a missing file
-        /// yields an empty list, any error yields null.
+        /// yields an empty list, and so does any error.
         /// </summary>
         private static List<string> CollectSolutionPaths()
         {
@@ -286,7 +286,7 @@ namespace torneTec.SessionManager.RepairPlugins
                         foreach (XElement item in root.Elements("CustomInstallationSet"))
                         {
                             // An entry without an InstallationRoot attribute throws here, and the
-                            // whole list becomes null.
+                            // whole list is emptied.
                             string path = item.Attribute("InstallationRoot").Value;
                             Program.solutionPaths.Add(path);
                             LogItemServer.Instance.LogInfo("Method torneTec.SessionManager.RepairPlugins.Program.CollectionSolutionPaths: Found solutions path '" + path + "'.");
@@ -300,7 +300,7 @@ namespace torneTec.SessionManager.RepairPlugins
             }
             catch (Exception ex)
             {
-                Program.solutionPaths = null;
+                Program.solutionPaths = new List<string>();
                 LogItemServer.Instance.LogException(isRuleViolation: true, text: "An error occurred at method torneTec.SessionManager.RepairPlugins.Program.CollectSolutionPaths. No existing plugin will be modified.", exception: ex);
             }
 

@@ -116,21 +116,22 @@ namespace torneTec.SessionManager.RepairPlugins.Tests
         }
 
         [Theory]
-        [InlineData(null, 0, NothingToReplace)]
-        [InlineData("<CustomInstallationSets><CustomInstallationSet /></CustomInstallationSets>", 254, "An error occurred. Program will exit now.")]
-        public void ExecuteChangesNoFileWithoutReadableCustomInstallationSets(string? customXml, int exitCode, string message)
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ExecuteChangesNoFileWithoutReadableCustomInstallationSets(bool entryWithoutRoot)
         {
             string plugin = this.OldCustomPlugin();
             File.Delete(CustomXml);
-            if (customXml != null)
+            if (entryWithoutRoot)
             {
-                File.WriteAllText(CustomXml, customXml);
+                // The set is named before the bad entry, yet the whole file is dropped.
+                Write(CustomXml, "CustomInstallationSets", new[] { $"<CustomInstallationSet InstallationRoot=\"{Path.Combine(this.root, "set")}\" />", "<CustomInstallationSet />" });
             }
 
             (int code, string output) = Run("-Command:execute");
 
-            Assert.Equal(exitCode, code);
-            Assert.Contains(message, output);
+            Assert.Equal(0, code);
+            Assert.Contains(NothingToReplace, output);
             Assert.Equal(OldPlugin, File.ReadAllBytes(plugin));
             Assert.False(File.Exists(plugin + ".old"));
         }
