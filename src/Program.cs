@@ -112,7 +112,7 @@ namespace torneTec.SessionManager.RepairPlugins
                 bool doWork = parser.CommandInfoRequested || parser.CommandExecuteRequested || parser.CommandExecuteCopyOriginalRequested || parser.CommandNoExecuteCopyOriginalRequested;
                 if (doWork)
                 {
-                    ISessionManager sesMngr = CreateSesssionManager();
+                    ISessionManager sesMngr = CreateSessionManager();
                     List<Tuple<FileInfo, byte[]>> toBeReplaced = CollectFilesToBeReplaced(sesMngr);
 
                     if (parser.CommandInfoRequested)
@@ -224,7 +224,7 @@ namespace torneTec.SessionManager.RepairPlugins
             return result;
         }
 
-        private static ISessionManager CreateSesssionManager()
+        private static ISessionManager CreateSessionManager()
         {
             ISessionManager sesMngr = new InstallationSetServer();
             sesMngr.Initialize();
