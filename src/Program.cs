@@ -145,10 +145,10 @@ namespace torneTec.SessionManager.RepairPlugins
                         // Mapping: execute writes the new file and deletes the backup;
                         // executeCopyOriginal writes and keeps the ".old" backup;
                         // noExecuteCopyOriginal only makes the backup.
-                        bool copyOriginalFile = parser.CommandExecuteRequested || parser.CommandExecuteCopyOriginalRequested;
-                        bool deleteOriginalFile = parser.CommandExecuteRequested;
+                        bool replaceFile = parser.CommandExecuteRequested || parser.CommandExecuteCopyOriginalRequested;
+                        bool deleteBackupFile = parser.CommandExecuteRequested;
                        
-                        if(copyOriginalFile)
+                        if(replaceFile)
                         { 
                             LogItemServer.Instance.LogInfo("The following files will now be replaced:");
                             ConsoleWriter.WriteText("The following files will now be replaced:");
@@ -169,8 +169,8 @@ namespace torneTec.SessionManager.RepairPlugins
                             string backupFilePath = fileData.Item1.FullName + ".old";
                             fileData.Item1.CopyTo(backupFilePath, true);
                             LogItemServer.Instance.LogInfo("Copied file to " + backupFilePath);
-                            FileInfo origFile = new FileInfo(backupFilePath);
-                            if(!deleteOriginalFile)
+                            FileInfo backupFile = new FileInfo(backupFilePath);
+                            if(!deleteBackupFile)
                             {
                                 ConsoleWriter.WriteText("Copied file to " + backupFilePath);
                             }
@@ -179,21 +179,21 @@ namespace torneTec.SessionManager.RepairPlugins
                             // on to the next; it does not change the exit code.
                             try
                             {
-                                if (copyOriginalFile)
+                                if (replaceFile)
                                 {
                                     File.WriteAllBytes(fileData.Item1.FullName, fileData.Item2);
                                     LogItemServer.Instance.LogInfo("Replaced file " + fileData.Item1.FullName);
                                 }
 
-                                if (deleteOriginalFile)
+                                if (deleteBackupFile)
                                 { 
-                                    LogItemServer.Instance.LogInfo("Deleting file " + origFile.FullName);
-                                    ConsoleWriter.WriteText("Deleting file " + origFile.FullName);
+                                    LogItemServer.Instance.LogInfo("Deleting file " + backupFile.FullName);
+                                    ConsoleWriter.WriteText("Deleting file " + backupFile.FullName);
                                     // The backup is deleted only after the new bytes were written
                                     // successfully.
-                                    origFile.Delete();
-                                    LogItemServer.Instance.LogInfo("Deleted file " + origFile.FullName);
-                                    ConsoleWriter.WriteText("Deleted file " + origFile.FullName);
+                                    backupFile.Delete();
+                                    LogItemServer.Instance.LogInfo("Deleted file " + backupFile.FullName);
+                                    ConsoleWriter.WriteText("Deleted file " + backupFile.FullName);
                                 }
 
                                 ConsoleWriter.WriteText("Processed file " + fileData.Item1.FullName);
@@ -205,7 +205,7 @@ namespace torneTec.SessionManager.RepairPlugins
                                 LogItemServer.Instance.LogInfo("Trying to restore the original file.");
                                 // If restoring fails too, the exception reaches the outer handler
                                 // and the remaining files are skipped with exit code -2.
-                                origFile.CopyTo(fileData.Item1.FullName, true);
+                                backupFile.CopyTo(fileData.Item1.FullName, true);
                                 LogItemServer.Instance.LogInfo("Finished to restore the original file.");
                                 ConsoleWriter.WriteText("An error occurred. The original file will be kept.");
                             }
