@@ -28,8 +28,7 @@ namespace torneTec.SessionManager.RepairPlugins
             sb.AppendLine("'-1':   Syntax error.");
             sb.AppendLine("'-2':   Other errors.");
 
-            string msg = sb.ToString();
-            WriteText(msg);
+            WriteText(sb.ToString());
         }
 
         internal static void WriteText(string text)

@@ -30,8 +30,7 @@ namespace torneTec.SessionManager.RepairPlugins
         {
             get
             {
-                string path = Assembly.GetEntryAssembly().Location;
-                return FileVersionInfo.GetVersionInfo(path).FileVersion;
+                return FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileVersion;
             }
         }
 
@@ -39,8 +38,7 @@ namespace torneTec.SessionManager.RepairPlugins
         {
             get
             {
-                string path = Assembly.GetEntryAssembly().Location;
-                return FileVersionInfo.GetVersionInfo(path).ProductVersion;
+                return FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion;
             }
         }
 
@@ -112,8 +110,7 @@ namespace torneTec.SessionManager.RepairPlugins
                 bool doWork = parser.CommandInfoRequested || parser.CommandExecuteRequested || parser.CommandExecuteCopyOriginalRequested || parser.CommandNoExecuteCopyOriginalRequested;
                 if (doWork)
                 {
-                    ISessionManager sesMngr = CreateSessionManager();
-                    List<Tuple<FileInfo, byte[]>> toBeReplaced = CollectFilesToBeReplaced(sesMngr);
+                    List<Tuple<FileInfo, byte[]>> toBeReplaced = CollectFilesToBeReplaced(CreateSessionManager());
 
                     if (parser.CommandInfoRequested)
                     {
@@ -247,8 +244,7 @@ namespace torneTec.SessionManager.RepairPlugins
 
                         if (fileVersionInfo.FileMajorPart < 2)
                         {
-                            FileInfo fileInfo = new FileInfo(filePath);
-                            result.Add(new Tuple<FileInfo, byte[]>(fileInfo, Resources.Application_2_0_0_0));
+                            result.Add(new Tuple<FileInfo, byte[]>(new FileInfo(filePath), Resources.Application_2_0_0_0));
                         }
                     }
                 }
