@@ -121,11 +121,14 @@ namespace torneTec.SessionManager.RepairPlugins.Tests
         public void ExecuteChangesNoFileWithoutReadableCustomInstallationSets(bool entryWithoutRoot)
         {
             string plugin = this.OldCustomPlugin();
-            File.Delete(CustomXml);
             if (entryWithoutRoot)
             {
-                // The set is named before the bad entry, yet the whole file is dropped.
-                Write(CustomXml, "CustomInstallationSets", new[] { $"<CustomInstallationSet InstallationRoot=\"{Path.Combine(this.root, "set")}\" />", "<CustomInstallationSet />" });
+                // The file still names the set before the bad entry, yet the whole file is dropped.
+                File.WriteAllText(CustomXml, File.ReadAllText(CustomXml).Replace("</CustomInstallationSets>", "<CustomInstallationSet /></CustomInstallationSets>"));
+            }
+            else
+            {
+                File.Delete(CustomXml);
             }
 
             (int code, string output) = Run("-Command:execute");
